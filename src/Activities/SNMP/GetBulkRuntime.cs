@@ -51,13 +51,13 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // gives 120 and 2 with Hours gives 7200. Any other measure leaves the entered value
             // unchanged.
             int iDiscoverTimeout = binder.RTimeOutAfter;
-            if (binder.TimeOutMeasure == Measure.Mins)
+            if (binder.TimeOutMeasure == Measure.Minutes)
                 iDiscoverTimeout = iDiscoverTimeout * 60;
             if (binder.TimeOutMeasure == Measure.Hours)
                 iDiscoverTimeout = iDiscoverTimeout * 60 * 60;
 
             int iBroadCastDelay = binder.RBroadCastDelay;
-            if (binder.BroadcastMeasure == Measure.Mins)
+            if (binder.BroadcastMeasure == Measure.Minutes)
                 iBroadCastDelay = iBroadCastDelay * 60;
             if (binder.BroadcastMeasure == Measure.Hours)
                 iBroadCastDelay = iBroadCastDelay * 60 * 60;
@@ -91,7 +91,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }
             catch (Exception x)
             {
-                throw new ActivityException(SNMPError.HostnotFound, R.hostnotFound);                
+                throw new ActivityException(SNMPError.HostNotFound, R.hostnotFound);                
             }
             Progress = 30;            
             try
@@ -104,17 +104,17 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }
             snmpmgr1.Timeout = iDiscoverTimeout;
             // Version 1 is rejected outright; get-bulk is only sent over v2c or v3.
-            if (binder.VersionType == VersionType.v1)
+            if (binder.VersionType == VersionType.SNMPV1)
             {
                 snmpmgr1.Community = Community;
                 throw new ActivityException(SNMPError.NotVersionSupported, R.NotVersionSupported);                                  
             }
-            if (binder.VersionType == VersionType.v2c)
+            if (binder.VersionType == VersionType.SNMPV2C)
             {
                 snmpmgr1.Community = Community;
                 snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV2c;
             }
-            if (binder.VersionType == VersionType.v3)
+            if (binder.VersionType == VersionType.SNMPV3)
             {
                 snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
                 // Discovery, credentials and privacy settings are applied only when an
@@ -140,7 +140,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         {
                             snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraDES;
                         }
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AES128)
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AESCFB128)
                         {
                             snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraAES;
                         }
@@ -151,7 +151,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         snmpmgr1.EncryptionPassword = binder.PrivacyPassword;
                     }
                     int iStatusTimeOut = binder.RDiscoveryTimeout;
-                    if (binder.DiscoveryMeasure == Measure.Mins)
+                    if (binder.DiscoveryMeasure == Measure.Minutes)
                         iStatusTimeOut = iStatusTimeOut * 60;
                     if (binder.DiscoveryMeasure == Measure.Hours)
                         iStatusTimeOut = iStatusTimeOut * 60 * 60;
@@ -170,7 +170,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     }
                     catch (Exception x)
                     {
-                        snmpError = () => { throw new ActivityException(SNMPError.SNMPErrorGen, R.SNMPErrorGen, discoverError); };
+                        snmpError = () => { throw new ActivityException(SNMPError.SnmpGeneralError, R.SNMPErrorGen, discoverError); };
                         Muffle(snmpError);
                     } 
                 }
@@ -344,14 +344,15 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     ErrorStatus = R.ErroStatus18; 
                     break;
             }
-            Muffle(() => { throw new ActivityException(SNMPError.SNMPErrorGen, ErrorStatus); });
+            if (e.ErrorStatus != 0)
+                Muffle(() => { throw new ActivityException(SNMPError.SnmpGeneralError, ErrorStatus); });
         }
         /// <summary>
         /// A malformed packet is reported with the library's own description of the problem.
         /// </summary>
         void snmpmgr1_OnBadPacket(object sender, SnmpmgrBadPacketEventArgs e)
         {
-            Muffle(() => { throw new ActivityException(SNMPError.SNMPErrorGen, e.ErrorDescription); });
+            Muffle(() => { throw new ActivityException(SNMPError.SnmpGeneralError, e.ErrorDescription); });
         }
     }
 }

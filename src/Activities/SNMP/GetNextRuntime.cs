@@ -68,24 +68,24 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
             // The timeout is converted to seconds. Any unit other than Minute or Hour is taken as
             // seconds, so 2 with Minute gives 120.
-            if (binder.TimeOutMeasure == Measure.Minute)
+            if (binder.TimeOutMeasure == Measure.Minutes)
             {
                 timeout = timeout * 60;
             }
 
-            if (binder.TimeOutMeasure == Measure.Hour)
+            if (binder.TimeOutMeasure == Measure.Hours)
             {
                 timeout = timeout * 60 * 60;
             }
 
             int broadcastdelay = binder.RBroadCastDelay;
 
-            if (binder.BroadcastMeasure == Measure.Minute)
+            if (binder.BroadcastMeasure == Measure.Minutes)
             {
                 broadcastdelay = broadcastdelay * 60;
             }
 
-            if (binder.BroadcastMeasure == Measure.Hour)
+            if (binder.BroadcastMeasure == Measure.Hours)
             {
                 broadcastdelay = broadcastdelay * 60 * 60;
             }
@@ -151,32 +151,32 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
             Progress = 45;
 
-            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.V1)
+            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.SNMPV1)
             {
                 snmpmgr1.Community = communityc;
-                snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.vV1;
+                snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV1;
             }
 
-            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.V2)
+            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.SNMPV2C)
             {
                 snmpmgr1.Community = communityc;
-                snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.vV2c;
+                snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV2c;
             }
 
-            if (binder.VersionType == VersionType.V3)
+            if (binder.VersionType == VersionType.SNMPV3)
             {
-                snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.vV3;
+                snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
                 // Authentication must be set before privacy, since the privacy settings are only
                 // applied inside this branch.
                 if (binder.AuthenticationProtocol != AuthenticationProtocol.None)
                 {
                     if (binder.AuthenticationProtocol == AuthenticationProtocol.MD5)
                     {
-                        snmpmgr1.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.apMD5;
+                        snmpmgr1.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACMD596;
                     }
                     else
                     {
-                        snmpmgr1.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.apSHA;
+                        snmpmgr1.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
 
                     snmpmgr1.User = binder.AuthUserName;
@@ -185,19 +185,19 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     // Incase for privacy algorithm selected 
                     if (binder.PrivacyAlgorithmType != PrivacyAlgorithm.None)
                     {
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.DES8)
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AESCFB128)
                         {
-                            snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.eaAES;
+                            snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraAES;
                         }
 
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.DES16)
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.DES)
                         {
-                            snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.eaDES;
+                            snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraDES;
                         }
 
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.DES32)
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.R3DES)
                         {
-                            snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.ea3DES;
+                            snmpmgr1.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encra3DES;
                         }
 
                         snmpmgr1.EncryptionPassword = binder.PrivacyPassword;
@@ -205,12 +205,12 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
                     int discoveryTimeout = binder.RDiscoveryTimeout;
 
-                    if (binder.DiscoveryMeasure == Measure.Minute)
+                    if (binder.DiscoveryMeasure == Measure.Minutes)
                     {
                         discoveryTimeout = discoveryTimeout * 60;
                     }
 
-                    if (binder.DiscoveryMeasure == Measure.Hour)
+                    if (binder.DiscoveryMeasure == Measure.Hours)
                     {
                         discoveryTimeout = discoveryTimeout * 60 * 60;
                     }

@@ -4,7 +4,6 @@ using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.SNMP.Activities.SNMP;
 using BelveNex.Plugins.SNMP.Actions;
 using BelveNex.Plugins.Types;
-using BelveNex.Plugins.Attributes;
 using BelveNex.Plugins;
 using nsoftware.IPWorksSSNMP;
 using BelveNex.Plugins.SNMP;
@@ -46,21 +45,21 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             var rTimeOutAfter = binder.RTimeOutAfter;
             // Timeouts are passed on in seconds, so minutes are multiplied by 60 and hours by
             // 3600; for example, 2 hours becomes 7200.
-            if (binder.TimeOutMeasure == Measure.Minute)
+            if (binder.TimeOutMeasure == Measure.Minutes)
             {
                 rTimeOutAfter = rTimeOutAfter * 60;
             }
-            if (binder.TimeOutMeasure == Measure.Hour)
+            if (binder.TimeOutMeasure == Measure.Hours)
             {
                 rTimeOutAfter = rTimeOutAfter * 60 * 60;
             }
 
             var rDelay = binder.RBroadCastDelay;
-            if (binder.BroadcastMeasure == Measure.Minute)
+            if (binder.BroadcastMeasure == Measure.Minutes)
             {
                 rDelay = rDelay * 60;
             }
-            if (binder.BroadcastMeasure == Measure.Hour)
+            if (binder.BroadcastMeasure == Measure.Hours)
             {
                 rDelay = rDelay * 60 * 60;
             }
@@ -110,19 +109,19 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // discovery timeout, which then also covers the Get.
             manager.Timeout = rTimeOutAfter;
 
-            if (binder.VersionType == VersionType.V1)
+            if (binder.VersionType == VersionType.SNMPV1)
             {
                 manager.Community = community;
                 manager.SNMPVersion = SnmpmgrSNMPVersions.snmpverV1;
             }
 
-            if (binder.VersionType == VersionType.V2C)
+            if (binder.VersionType == VersionType.SNMPV2C)
             {
                 manager.Community = community;
                 manager.SNMPVersion = SnmpmgrSNMPVersions.snmpverV2c;
             }
 
-            if (binder.VersionType == VersionType.V3)
+            if (binder.VersionType == VersionType.SNMPV3)
             {
                 manager.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
 
@@ -149,7 +148,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         {
                             manager.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraDES;
                         }
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AES)
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AESCFB128)
                         {
                             manager.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraAES;
                         }
@@ -163,11 +162,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     // The discovery timeout is converted to seconds the same way as the request
                     // timeout.
                     var rTimeoutforDiscovery = binder.RDiscoveryTimeout;
-                    if (binder.DiscoveryMeasure == Measure.Minute)
+                    if (binder.DiscoveryMeasure == Measure.Minutes)
                     {
                         rTimeoutforDiscovery = rTimeoutforDiscovery * 60;
                     }
-                    if (binder.DiscoveryMeasure == Measure.Hour)
+                    if (binder.DiscoveryMeasure == Measure.Hours)
                     {
                         rTimeoutforDiscovery = rTimeoutforDiscovery * 60 * 60;
                     }
@@ -190,7 +189,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         Muffle(() =>
                         {
-                            throw new ActivityException(SNMPError.NosucName, R.SNMPErrorGen, discoverError);
+                            throw new ActivityException(SNMPError.NoSuchName, R.SNMPErrorGen, discoverError);
                         });
                     }
                 }
@@ -372,7 +371,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
 
                 if (action1 == null)
-                    action1 = () => { throw new ActivityException(SNMPError.NosucName, ErrorStatus); };
+                    action1 = () => { throw new ActivityException(SNMPError.NoSuchName, ErrorStatus); };
 
                 Muffle(action1);
             }
@@ -382,7 +381,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // Malformed packets are reported with the library's description of the fault.
             Muffle(() =>
             {
-                throw new ActivityException(SNMPError.NosucName, e.ErrorDescription);
+                throw new ActivityException(SNMPError.NoSuchName, e.ErrorDescription);
             });
         }
     }

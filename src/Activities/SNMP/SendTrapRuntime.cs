@@ -64,7 +64,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }
             catch (Exception ex)
             {
-                throw new ActivityException(SNMPError.NetworkErr10, R.hostnotFound);
+                throw new ActivityException(SNMPError.NetworkError, R.hostnotFound);
             }
             Progress = 30;
             // A port the manager rejects is reported as a socket error.
@@ -297,7 +297,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 switch (array[i])
                 {
                    
-                    case VariableSyntax.INTEGER:
+                    case VariableSyntax.Integer32:
                         agent.Objects.Add(new SNMPObject(oids[i], System.Text.Encoding.UTF8.GetBytes(values[i]), SNMPObjectTypes.otInteger));
                         break;
 
@@ -321,7 +321,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         agent.Objects.Add(new SNMPObject(oids[i], System.Text.Encoding.UTF8.GetBytes(values[i]), SNMPObjectTypes.otIPAddress));
                         break;
 
-                    case VariableSyntax.Unassigned:
+                    case VariableSyntax.Null:
                         agent.Objects.Add(new SNMPObject(oids[i], System.Text.Encoding.UTF8.GetBytes(values[i]), SNMPObjectTypes.otNull));
                         break;
 
@@ -337,9 +337,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         agent.Objects.Add(new SNMPObject(oids[i], System.Text.Encoding.UTF8.GetBytes(values[i]), SNMPObjectTypes.otTimeTicks));
                         break;
 
-                    case VariableSyntax.OpaqueBase64Encoded:
-                        // OpaqueBase64Encoded is sent with the unsigned-32 object type, not the
-                        // opaque type.
+                    case VariableSyntax.UnsignedInteger32:
                         agent.Objects.Add(new SNMPObject(oids[i], System.Text.Encoding.UTF8.GetBytes(values[i]), SNMPObjectTypes.otUnsignedInteger32));
                         break;
                 }
@@ -350,6 +348,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 agent.AcceptData = true;
                 agent.Active = true;
                 agent.Config("TrapEnterprise=" + varName);
+                agent.Config("TrapPort=" + remortPort);
             
                 if (binder.VersionType == VersionType.SNMPV1)
                 {

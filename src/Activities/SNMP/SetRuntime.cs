@@ -71,7 +71,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // here.
             if (broadcast > timeoutAfter)
             {
-                throw new ActivityException(S.SockError, R.NotGraterValue);
+                throw new ActivityException(S.SocketError, R.NotGraterValue);
             }
             DataSet ds;
 
@@ -110,7 +110,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
             // Versions 1 and 2c authenticate with the community string only. Version 3 ignores it
             // and uses the user settings.
-            if (binder.VersionType == VersionType.V1)
+            if (binder.VersionType == VersionType.SNMPV1)
             {
                 snmpmgr.Community = comunity;
                 snmpmgr.SNMPVersion = SnmpmgrSNMPVersions.snmpverV1;
@@ -118,13 +118,13 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }
 
 
-            if (binder.VersionType == VersionType.V2C)
+            if (binder.VersionType == VersionType.SNMPV2C)
             {
                 snmpmgr.Community = comunity;
                 snmpmgr.SNMPVersion = SnmpmgrSNMPVersions.snmpverV2c;
             }
 
-            if (binder.VersionType == VersionType.V3)
+            if (binder.VersionType == VersionType.SNMPV3)
             {
                 snmpmgr.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
 
@@ -132,13 +132,13 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 // called. The request then goes out with the step timeout.
                 if (binder.AuthenticationProtocol != AuthenticationProtocol.None)
                 {
-                    if (binder.AuthenticationProtocol == AuthenticationProtocol.Md5)
+                    if (binder.AuthenticationProtocol == AuthenticationProtocol.MD5)
                     {
-                        snmpmgr.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.snmpauthMD5;
+                        snmpmgr.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACMD596;
                     }
-                    if (binder.AuthenticationProtocol == AuthenticationProtocol.Sha)
+                    if (binder.AuthenticationProtocol == AuthenticationProtocol.SHA1)
                     {
-                        snmpmgr.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.snmpauthSHA;
+                        snmpmgr.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
                     snmpmgr.User = binder.AuthUserName;
                     snmpmgr.AuthenticationPassword = binder.AuthPassword;
@@ -148,14 +148,14 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     // setting has no effect when authentication is None.
                     if (binder.PrivacyAlgorithmType != PrivacyAlgorithm.None)
                     {
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.Aes)
-                            snmpmgr.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.snmpencAES;
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AESCFB128)
+                            snmpmgr.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraAES;
 
-                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.Des)
-                            snmpmgr.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.snmpencDES;
+                        if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.DES)
+                            snmpmgr.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraDES;
 
                         if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.Ide)
-                            snmpmgr.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.snmpencIDEA;
+                            snmpmgr.EncryptionAlgorithm = SnmpmgrEncryptionAlgorithms.encraIDEA;
 
                         snmpmgr.EncryptionPassword = binder.PrivacyPassword;
                     }
@@ -185,7 +185,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         Muffle(() =>
                         {
-                            throw new ActivityException(S.SockError, R.ConnectionError);
+                            throw new ActivityException(S.SocketError, R.ConnectionError);
                         });
                     }
                     catch (Exception ex)
@@ -223,7 +223,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 Muffle(() =>
                 {
-                    throw new ActivityException(S.SockError, R.NoSuchname);
+                    throw new ActivityException(S.SocketError, R.NoSuchname);
                 });
 
             }
@@ -262,13 +262,13 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     case VariableSyntax.Null:
                         snmpmgr.Objects.Add(new SNMPObject(oidvalues, value, SNMPObjectTypes.otNull));
                         break;
-                    case VariableSyntax.Object_ID:
+                    case VariableSyntax.NumericOID:
                         snmpmgr.Objects.Add(new SNMPObject(oidvalues, value, SNMPObjectTypes.otObjectID));
                         break;
                     case VariableSyntax.Opaque:
                         snmpmgr.Objects.Add(new SNMPObject(oidvalues, value, SNMPObjectTypes.otOpaque));
                         break;
-                    case VariableSyntax.Timeticks:
+                    case VariableSyntax.TimeTicks:
                         snmpmgr.Objects.Add(new SNMPObject(oidvalues, value, SNMPObjectTypes.otTimeTicks));
                         break;
                     case VariableSyntax.UnsignedInteger32:
@@ -281,7 +281,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 Muffle(() =>
                 {
-                    throw new ActivityException(S.NoSuchname_2, R.NoSuchname);
+                    throw new ActivityException(S.NoSuchName, R.NoSuchname);
                 });
 
             }
@@ -301,7 +301,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 Muffle(() =>
                 {
-                    throw new ActivityException(S.SockError, ErrorStatus);
+                    throw new ActivityException(S.SocketError, ErrorStatus);
                 });
 
             }

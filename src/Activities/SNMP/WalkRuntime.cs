@@ -95,22 +95,22 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.SocketError, BelveNex.Resources.Plugins.SNMP.R.SocketError);
             }
             snmpmgr1.Timeout = timeoutResolved;
-            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.V1)
+            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.SNMPV1)
             {
                 snmpmgr1.Community = community;
-                snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpvV1;
+                snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpverV1;
             }
-            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.V2c)
+            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.SNMPV2C)
             {
                 snmpmgr1.Community = community;
-                snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpvV2;
+                snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpverV2c;
             }
-            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.V3)
+            if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.SNMPV3)
             {
-                snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpvV3;
+                snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpverV3;
                 // With user-based security and an authentication protocol set, the engine must be
                 // discovered before the walk. With protocol none, discovery is skipped.
-                if (binder.AuthenticationProtocol != BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.none)
+                if (binder.AuthenticationProtocol != BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.None)
                 {
                     string discoverError = BelveNex.Resources.Plugins.SNMP.R.SNMPDiscoverError;
                     Action noSuchName = () => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.NoSuchName, BelveNex.Resources.Plugins.SNMP.R.ConnectionError); };
@@ -118,11 +118,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     Action didYouDisdiscover = () => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.TimedOut, BelveNex.Resources.Plugins.SNMP.R.SNMPErrorGen, discoverError); };
                     if (binder.AuthenticationProtocol == BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.MD5)
                     {
-                        snmpmgr1.AuthenticationProtocol = nsoftware.IPWorksSSNMP.SnmpmgrAuthenticationProtocols.apMD5;
+                        snmpmgr1.AuthenticationProtocol = nsoftware.IPWorksSSNMP.SnmpmgrAuthenticationProtocols.authpHMACMD596;
                     }
-                    if (binder.AuthenticationProtocol == BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.sha1)
+                    if (binder.AuthenticationProtocol == BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.SHA1)
                     {
-                        snmpmgr1.AuthenticationProtocol = nsoftware.IPWorksSSNMP.SnmpmgrAuthenticationProtocols.apSHA;
+                        snmpmgr1.AuthenticationProtocol = nsoftware.IPWorksSSNMP.SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
                     snmpmgr1.User = binder.AuthUserName;
                     snmpmgr1.AuthenticationPassword = binder.AuthPassword;
@@ -132,15 +132,15 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         if (binder.PrivacyAlgorithmType == BelveNex.Plugins.SNMP.Actions.PrivacyAlgorithm.DES)
                         {
-                            snmpmgr1.EncryptionAlgorithm = nsoftware.IPWorksSSNMP.SnmpmgrEncryptionAlgorithms.eaDES;
+                            snmpmgr1.EncryptionAlgorithm = nsoftware.IPWorksSSNMP.SnmpmgrEncryptionAlgorithms.encraDES;
                         }
-                        if (binder.PrivacyAlgorithmType == BelveNex.Plugins.SNMP.Actions.PrivacyAlgorithm.espAES128)
+                        if (binder.PrivacyAlgorithmType == BelveNex.Plugins.SNMP.Actions.PrivacyAlgorithm.AESCFB128)
                         {
-                            snmpmgr1.EncryptionAlgorithm = nsoftware.IPWorksSSNMP.SnmpmgrEncryptionAlgorithms.eaAES128;
+                            snmpmgr1.EncryptionAlgorithm = nsoftware.IPWorksSSNMP.SnmpmgrEncryptionAlgorithms.encraAES;
                         }
                         if (binder.PrivacyAlgorithmType == BelveNex.Plugins.SNMP.Actions.PrivacyAlgorithm.AES192)
                         {
-                            snmpmgr1.EncryptionAlgorithm = nsoftware.IPWorksSSNMP.SnmpmgrEncryptionAlgorithms.eaAES192;
+                            snmpmgr1.EncryptionAlgorithm = nsoftware.IPWorksSSNMP.SnmpmgrEncryptionAlgorithms.encraAES192;
                         }
                         snmpmgr1.EncryptionPassword = binder.PrivacyPassword;
                     }

@@ -1,0 +1,9 @@
+namespace BelveNex.Plugins.SNMP.Activities.SNMP
+{
+    /// <summary>
+    /// The step type that GetNextRuntime executes.
+    /// </summary>
+    public class GetNextActivity
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelveNex.Plugins.SNMP.Activities.SNMP
+{
+    /// <summary>
+    /// The step type that SetRuntime executes.
+    /// </summary>
+    public class SetActivity
+    {
+    }
+}
