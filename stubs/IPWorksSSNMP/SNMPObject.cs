@@ -22,23 +22,26 @@ namespace nsoftware.IPWorksSSNMP
             ValueB = value;
             ObjectType = type;
             TypeString = type == SNMPObjectTypes.otObjectID ? "ObjectId" : type.ToString().Substring(2);
+            Value = Encoding.UTF8.GetString(value);
         }
 
-        public string Oid { get; set; }
-
-        public byte[] ValueB { get; set; }
-
-        public SNMPObjectTypes ObjectType { get; set; }
-
-        public string TypeString { get; set; }
-
-        /// <summary>The value as text; set for a received binding, else the given bytes as UTF-8.</summary>
-        public string Value
+        /// <summary>A received binding, its value decoded to text.</summary>
+        internal SNMPObject(string oid, byte[] value, string typeString, string text)
         {
-            get { return text ?? Encoding.UTF8.GetString(ValueB); }
-            set { text = value; }
+            Oid = oid;
+            ValueB = value;
+            TypeString = typeString;
+            Value = text;
         }
 
-        private string text;
+        public string Oid { get; private set; }
+
+        public byte[] ValueB { get; private set; }
+
+        internal SNMPObjectTypes ObjectType { get; private set; }
+
+        public string TypeString { get; private set; }
+
+        public string Value { get; private set; }
     }
 }

@@ -5,6 +5,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 namespace nsoftware.IPWorksSSNMP
 {
@@ -36,6 +39,8 @@ namespace nsoftware.IPWorksSSNMP
         private string remoteHost;
         private int remotePort = 161;
         private int timeout = 60;
+        private int requestId = Environment.TickCount & 0xFFFFFF;
+        private UdpClient socket;
 
         public Snmpmgr(string runtimeLicense)
         {
@@ -48,7 +53,7 @@ namespace nsoftware.IPWorksSSNMP
             set
             {
                 var addresses = Dns.GetHostAddresses(value);
-                address = addresses.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) ?? addresses[0];
+                address = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0];
                 remoteHost = value;
             }
         }
@@ -103,31 +108,127 @@ namespace nsoftware.IPWorksSSNMP
 
         public void SendGetRequest()
         {
-            throw new NotImplementedException();
+            Request(Ber.GetRequest, 0, 0);
         }
 
         public void SendGetNextRequest()
         {
-            throw new NotImplementedException();
+            Request(Ber.GetNextRequest, 0, 0);
         }
 
         public void SendGetBulkRequest(int nonRepeaters, int maxRepetitions)
         {
-            throw new NotImplementedException();
+            Request(Ber.GetBulkRequest, nonRepeaters, maxRepetitions);
         }
 
         public void SendSetRequest()
         {
-            throw new NotImplementedException();
+            Request(Ber.SetRequest, 0, 0);
         }
 
         /// <summary>
         /// Get-next from oid, appending each object inside the subtree to Objects; ends quietly at
-        /// the first object outside it, at endOfMibView, or at v1's noSuchName end of the MIB.
+        /// the first object outside it, at endOfMibView, or at v1's noSuchName end of the MIB. On
+        /// a timeout or other failure it throws with what was gathered left in Objects.
         /// </summary>
         public void Walk(string oid)
         {
-            throw new NotImplementedException();
+            var root = oid.Trim().TrimStart('.');
+            var current = root;
+            while (true)
+            {
+                var reply = Send(Ber.GetNextRequest, new[] { new SNMPObject(current) }, 0, 0);
+                ErrorIndex = reply.ErrorIndex;
+                if (reply.ErrorStatus == 2 && SNMPVersion == SnmpmgrSNMPVersions.snmpverV1)
+                    return;
+                OnResponse?.Invoke(this, new SnmpmgrResponseEventArgs { ErrorStatus = reply.ErrorStatus });
+                if (reply.ErrorStatus != 0)
+                    throw new InvalidOperationException("The agent answered with error status " + reply.ErrorStatus + ".");
+                var next = reply.Bindings.FirstOrDefault();
+                if (next == null || next.TypeString == "EndOfMibView" || !next.Oid.StartsWith(root + ".", StringComparison.Ordinal))
+                    return;
+                Objects.Add(next);
+                current = next.Oid;
+            }
+        }
+
+        /// <summary>Sends Objects in a request; the reply's bindings replace them.</summary>
+        private void Request(int type, int errorStatusField, int errorIndexField)
+        {
+            var reply = Send(type, Objects.ToList(), errorStatusField, errorIndexField);
+            Objects.Clear();
+            Objects.AddRange(reply.Bindings);
+            ErrorIndex = reply.ErrorIndex;
+            OnResponse?.Invoke(this, new SnmpmgrResponseEventArgs { ErrorStatus = reply.ErrorStatus });
+        }
+
+        /// <summary>Sends one PDU to the agent and returns its reply.</summary>
+        private Pdu Send(int type, IEnumerable<SNMPObject> objects, int errorStatusField, int errorIndexField)
+        {
+            if (address == null)
+                throw new InvalidOperationException("RemoteHost is not set.");
+            var id = Interlocked.Increment(ref requestId) & 0x7FFFFFFF;
+            var pdu = Ber.Pdu(type, id, errorStatusField, errorIndexField, objects);
+            if (SNMPVersion == SnmpmgrSNMPVersions.snmpverV3)
+                throw new NotImplementedException();
+            var version = SNMPVersion == SnmpmgrSNMPVersions.snmpverV1 ? 0 : 1;
+            var message = Ber.Encode(Ber.Sequence, Ber.Integer(version), Ber.Octets(Encoding.UTF8.GetBytes(Community ?? "")), pdu);
+            return Exchange(message, id, data =>
+            {
+                var items = Ber.Read(Ber.Read(data, Ber.Sequence)[0].Data, 0x02, 0x04, 0);
+                return Ber.ReadPdu(items[2]);
+            });
+        }
+
+        /// <summary>
+        /// Sends the message and waits up to Timeout seconds for the reply with the same id; a
+        /// datagram that can't be decoded raises OnBadPacket.
+        /// </summary>
+        private Pdu Exchange(byte[] message, int id, Func<byte[], Pdu> decode)
+        {
+            if (socket == null)
+                socket = new UdpClient(new IPEndPoint(address.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+            socket.Send(message, message.Length, new IPEndPoint(address, remotePort));
+            var deadline = timeout == 0 ? DateTime.MaxValue : DateTime.UtcNow.AddSeconds(timeout);
+            while (true)
+            {
+                var left = deadline - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero)
+                    throw new TimeoutException("No response from " + remoteHost + ":" + remotePort + ".");
+                socket.Client.ReceiveTimeout = timeout == 0 ? 0 : Math.Max(1, (int)Math.Min(left.TotalMilliseconds, int.MaxValue));
+                byte[] data;
+                try
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    data = socket.Receive(ref from);
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                Pdu reply;
+                try
+                {
+                    reply = decode(data);
+                }
+                catch (Exception e)
+                {
+                    OnBadPacket?.Invoke(this, new SnmpmgrBadPacketEventArgs { ErrorDescription = "Bad packet: " + e.Message });
+                    continue;
+                }
+                if (reply.RequestId == id)
+                    return reply;
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && socket != null)
+            {
+                socket.Close();
+                socket = null;
+            }
+            base.Dispose(disposing);
         }
     }
 }
