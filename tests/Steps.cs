@@ -28,6 +28,19 @@ namespace BelveNex.Plugins.SNMP.Tests
             };
         }
 
+        public static T V3<T>(T binder, AuthenticationProtocol protocol, string user, string password,
+            PrivacyAlgorithm privacy = PrivacyAlgorithm.None, string privacyPassword = null)
+            where T : SNMPBinder
+        {
+            binder.VersionType = VersionType.SNMPV3;
+            binder.AuthenticationProtocol = protocol;
+            binder.AuthUserName = user;
+            binder.AuthPassword = password;
+            binder.PrivacyAlgorithmType = privacy;
+            binder.PrivacyPassword = privacyPassword;
+            return binder;
+        }
+
         public static T Run<T>(T runtime, SNMPBinder binder) where T : ActivityRuntime
         {
             runtime.Execute(new ExecuteArgs { Binder = binder });

@@ -144,26 +144,31 @@ namespace nsoftware.IPWorksSSNMP
             var result = new List<Tlv>();
             var pos = 0;
             while (pos < data.Length)
-            {
-                if (pos + 2 > data.Length)
-                    throw new FormatException("Truncated element.");
-                var tag = data[pos++];
-                int length = data[pos++];
-                if (length >= 0x80)
-                {
-                    var count = length & 0x7F;
-                    if (count == 0 || count > 3 || pos + count > data.Length)
-                        throw new FormatException("Bad length.");
-                    length = 0;
-                    for (var i = 0; i < count; i++)
-                        length = (length << 8) | data[pos++];
-                }
-                if (pos + length > data.Length)
-                    throw new FormatException("Truncated element.");
-                result.Add(new Tlv { Tag = tag, Data = data.Skip(pos).Take(length).ToArray() });
-                pos += length;
-            }
+                result.Add(ReadOne(data, ref pos));
             return result;
+        }
+
+        /// <summary>Reads the element at pos and moves pos past it.</summary>
+        public static Tlv ReadOne(byte[] data, ref int pos)
+        {
+            if (pos + 2 > data.Length)
+                throw new FormatException("Truncated element.");
+            var tag = data[pos++];
+            int length = data[pos++];
+            if (length >= 0x80)
+            {
+                var count = length & 0x7F;
+                if (count == 0 || count > 3 || pos + count > data.Length)
+                    throw new FormatException("Bad length.");
+                length = 0;
+                for (var i = 0; i < count; i++)
+                    length = (length << 8) | data[pos++];
+            }
+            if (pos + length > data.Length)
+                throw new FormatException("Truncated element.");
+            var element = new Tlv { Tag = tag, Data = data.Skip(pos).Take(length).ToArray() };
+            pos += length;
+            return element;
         }
 
         /// <summary>Reads the elements of data, checking their tags.</summary>

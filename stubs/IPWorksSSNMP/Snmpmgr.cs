@@ -41,6 +41,7 @@ namespace nsoftware.IPWorksSSNMP
         private int timeout = 60;
         private int requestId = Environment.TickCount & 0xFFFFFF;
         private UdpClient socket;
+        private Usm usm;
 
         public Snmpmgr(string runtimeLicense)
         {
@@ -103,7 +104,12 @@ namespace nsoftware.IPWorksSSNMP
         /// <summary>Learns the v3 agent's engine id, boots and time.</summary>
         public void Discover()
         {
-            throw new NotImplementedException();
+            usm = new Usm();
+            var id = NextId();
+            var probe = usm.Wrap(id, Ber.Pdu(Ber.GetRequest, id, 0, 0, new SNMPObject[0]), true, false);
+            var reply = Exchange(probe, id, usm.Unwrap);
+            if (usm.EngineId.Length == 0)
+                throw new InvalidOperationException("Discovery failed: " + Usm.Describe(reply));
         }
 
         public void SendGetRequest()
@@ -167,10 +173,23 @@ namespace nsoftware.IPWorksSSNMP
         {
             if (address == null)
                 throw new InvalidOperationException("RemoteHost is not set.");
-            var id = Interlocked.Increment(ref requestId) & 0x7FFFFFFF;
+            var id = NextId();
             var pdu = Ber.Pdu(type, id, errorStatusField, errorIndexField, objects);
             if (SNMPVersion == SnmpmgrSNMPVersions.snmpverV3)
-                throw new NotImplementedException();
+            {
+                if (usm == null)
+                    Discover();
+                usm.User = User;
+                usm.Authentication = string.IsNullOrEmpty(AuthenticationPassword) ? Usm.None
+                    : AuthenticationProtocol == SnmpmgrAuthenticationProtocols.authpHMACMD596 ? Usm.MD5 : Usm.SHA;
+                usm.AuthenticationPassword = AuthenticationPassword;
+                usm.Privacy = string.IsNullOrEmpty(EncryptionPassword) ? (SnmpmgrEncryptionAlgorithms?)null : EncryptionAlgorithm;
+                usm.PrivacyPassword = EncryptionPassword;
+                var reply = Exchange(usm.Wrap(id, pdu, true), id, usm.Unwrap);
+                if (reply.Type == Ber.Report)
+                    throw new InvalidOperationException(Usm.Describe(reply));
+                return reply;
+            }
             var version = SNMPVersion == SnmpmgrSNMPVersions.snmpverV1 ? 0 : 1;
             var message = Ber.Encode(Ber.Sequence, Ber.Integer(version), Ber.Octets(Encoding.UTF8.GetBytes(Community ?? "")), pdu);
             return Exchange(message, id, data =>
@@ -178,6 +197,11 @@ namespace nsoftware.IPWorksSSNMP
                 var items = Ber.Read(Ber.Read(data, Ber.Sequence)[0].Data, 0x02, 0x04, 0);
                 return Ber.ReadPdu(items[2]);
             });
+        }
+
+        private int NextId()
+        {
+            return Interlocked.Increment(ref requestId) & 0x7FFFFFFF;
         }
 
         /// <summary>
