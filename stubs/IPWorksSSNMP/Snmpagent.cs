@@ -3,7 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace nsoftware.IPWorksSSNMP
 {
@@ -74,7 +77,32 @@ namespace nsoftware.IPWorksSSNMP
         /// </summary>
         public void SendTrap(string host, string trapOid)
         {
-            throw new NotImplementedException();
+            if (SNMPVersion == SnmpagentSNMPVersions.snmpverV3)
+            {
+                SendSecureTrap(host, trapOid, "", 0, "", 1, "");
+                return;
+            }
+            var target = Target(host);
+            byte[] pdu;
+            if (SNMPVersion == SnmpagentSNMPVersions.snmpverV1)
+            {
+                var numbers = trapOid.Split('.');
+                byte[] local;
+                using (var probe = new Socket(target.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    probe.Connect(target);
+                    local = ((IPEndPoint)probe.LocalEndPoint).Address.MapToIPv4().GetAddressBytes();
+                }
+                pdu = Ber.Encode(Ber.TrapV1, Ber.Oid(trapEnterprise), Ber.Encode(0x40, local),
+                    Ber.Integer(int.Parse(numbers[0])), Ber.Integer(numbers.Length > 1 ? int.Parse(numbers[1]) : 0),
+                    Ber.Unsigned(0x43, (ulong)SysUpTime), Ber.Bindings(Objects));
+            }
+            else
+            {
+                pdu = Ber.Pdu(Ber.TrapV2, Environment.TickCount & 0x7FFFFFFF, 0, 0, Objects);
+            }
+            var version = SNMPVersion == SnmpagentSNMPVersions.snmpverV1 ? 0 : 1;
+            Send(Ber.Encode(Ber.Sequence, Ber.Integer(version), Ber.Octets(Encoding.UTF8.GetBytes(trapCommunity)), pdu), target);
         }
 
         /// <summary>
@@ -83,7 +111,39 @@ namespace nsoftware.IPWorksSSNMP
         /// </summary>
         public void SendSecureTrap(string host, string trapOid, string user, int authProtocol, string authPassword, int privProtocol, string privPassword)
         {
-            throw new NotImplementedException();
+            var hex = LocalEngineId.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? LocalEngineId.Substring(2) : LocalEngineId;
+            var usm = new Usm
+            {
+                EngineId = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray(),
+                User = user,
+                Authentication = authProtocol == 1 ? Usm.MD5 : authProtocol == 2 ? Usm.SHA : Usm.None,
+                AuthenticationPassword = authPassword,
+                Privacy = privProtocol == 2 ? SnmpmgrEncryptionAlgorithms.encraAES
+                    : privProtocol == 3 ? SnmpmgrEncryptionAlgorithms.encraDES : (SnmpmgrEncryptionAlgorithms?)null,
+                PrivacyPassword = privPassword,
+            };
+            var id = Environment.TickCount & 0x7FFFFFFF;
+            Send(usm.Wrap(id, Ber.Pdu(Ber.TrapV2, id, 0, 0, Objects), false), Target(host));
+        }
+
+        private IPEndPoint Target(string host)
+        {
+            var addresses = Dns.GetHostAddresses(host);
+            return new IPEndPoint(addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0], trapPort);
+        }
+
+        private void Send(byte[] message, IPEndPoint target)
+        {
+            if (socket == null)
+                throw new InvalidOperationException("The agent is not active.");
+            socket.Send(message, message.Length, target);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Active = false;
+            base.Dispose(disposing);
         }
     }
 }

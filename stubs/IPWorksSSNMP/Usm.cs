@@ -26,6 +26,7 @@ namespace nsoftware.IPWorksSSNMP
             { "1.3.6.1.6.3.15.1.1.6.0", "decryption error" },
         };
 
+        private readonly Dictionary<string, byte[]> keys = new Dictionary<string, byte[]>();
         private readonly Random random = new Random();
         private DateTime timeLearned = DateTime.UtcNow;
         private long salt;
@@ -149,13 +150,17 @@ namespace nsoftware.IPWorksSSNMP
             var bytes = Encoding.UTF8.GetBytes(password ?? "");
             if (bytes.Length == 0)
                 throw new ArgumentException("A password is needed for authentication and privacy.");
+            var name = Authentication + "/" + BitConverter.ToString(EngineId) + "/" + password;
+            byte[] localized;
+            if (keys.TryGetValue(name, out localized))
+                return localized;
             var buffer = new byte[1048576];
             for (var i = 0; i < buffer.Length; i++)
                 buffer[i] = bytes[i % bytes.Length];
             using (var hash = Hash())
             {
                 var key = hash.ComputeHash(buffer);
-                return hash.ComputeHash(key.Concat(EngineId).Concat(key).ToArray());
+                return keys[name] = hash.ComputeHash(key.Concat(EngineId).Concat(key).ToArray());
             }
         }
 
