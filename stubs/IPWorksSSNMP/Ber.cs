@@ -204,7 +204,7 @@ namespace nsoftware.IPWorksSSNMP
             ulong arc = 0;
             foreach (var b in data)
             {
-                arc = (arc << 7) | (ulong)(b & 0x7F);
+                arc = (arc << 7) | (byte)(b & 0x7F);
                 if (b >= 0x80)
                     continue;
                 if (arcs.Count == 0)
