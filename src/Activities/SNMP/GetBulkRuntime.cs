@@ -47,7 +47,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }        
             Log(R.ActivityRunningGetBulk, IPAddress);
             Log(R.WaitingResponse);
-            // Timeout values are brought to a single unit before use. For example, 2 with Mins
+            // Timeout values are brought to a single unit before use. For example, 2 with Minutes
             // gives 120 and 2 with Hours gives 7200. Any other measure leaves the entered value
             // unchanged.
             int iDiscoverTimeout = binder.RTimeOutAfter;

@@ -66,8 +66,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
             int timeout = binder.RTimeOutAfter;
 
-            // The timeout is converted to seconds. Any unit other than Minute or Hour is taken as
-            // seconds, so 2 with Minute gives 120.
+            // The timeout is converted to seconds. Any unit other than Minutes or Hours is taken as
+            // seconds, so 2 with Minutes gives 120.
             if (binder.TimeOutMeasure == Measure.Minutes)
             {
                 timeout = timeout * 60;
