@@ -138,6 +138,19 @@ namespace nsoftware.IPWorksSSNMP
             return Encode(type, Integer(requestId), Integer(errorStatus), Integer(errorIndex), Bindings(objects));
         }
 
+        /// <summary>A v1 or v2c message: version 0 or 1, the community and the PDU.</summary>
+        public static byte[] CommunityMessage(int version, string community, byte[] pdu)
+        {
+            return Encode(Sequence, Integer(version), Octets(Encoding.UTF8.GetBytes(community ?? "")), pdu);
+        }
+
+        /// <summary>Resolves a host name, preferring an IPv4 address; throws when it can't.</summary>
+        public static IPAddress Resolve(string host)
+        {
+            var addresses = Dns.GetHostAddresses(host);
+            return addresses.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) ?? addresses[0];
+        }
+
         /// <summary>Splits data into its elements; throws FormatException on a malformed encoding.</summary>
         public static List<Tlv> Read(byte[] data)
         {

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
 namespace nsoftware.IPWorksSSNMP
 {
@@ -102,7 +101,7 @@ namespace nsoftware.IPWorksSSNMP
                 pdu = Ber.Pdu(Ber.TrapV2, Environment.TickCount & 0x7FFFFFFF, 0, 0, Objects);
             }
             var version = SNMPVersion == SnmpagentSNMPVersions.snmpverV1 ? 0 : 1;
-            Send(Ber.Encode(Ber.Sequence, Ber.Integer(version), Ber.Octets(Encoding.UTF8.GetBytes(trapCommunity)), pdu), target);
+            Send(Ber.CommunityMessage(version, trapCommunity, pdu), target);
         }
 
         /// <summary>
@@ -128,8 +127,7 @@ namespace nsoftware.IPWorksSSNMP
 
         private IPEndPoint Target(string host)
         {
-            var addresses = Dns.GetHostAddresses(host);
-            return new IPEndPoint(addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0], trapPort);
+            return new IPEndPoint(Ber.Resolve(host), trapPort);
         }
 
         private void Send(byte[] message, IPEndPoint target)

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 
 namespace nsoftware.IPWorksSSNMP
@@ -53,8 +52,7 @@ namespace nsoftware.IPWorksSSNMP
             get { return remoteHost; }
             set
             {
-                var addresses = Dns.GetHostAddresses(value);
-                address = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0];
+                address = Ber.Resolve(value);
                 remoteHost = value;
             }
         }
@@ -191,8 +189,7 @@ namespace nsoftware.IPWorksSSNMP
                 return reply;
             }
             var version = SNMPVersion == SnmpmgrSNMPVersions.snmpverV1 ? 0 : 1;
-            var message = Ber.Encode(Ber.Sequence, Ber.Integer(version), Ber.Octets(Encoding.UTF8.GetBytes(Community ?? "")), pdu);
-            return Exchange(message, id, data =>
+            return Exchange(Ber.CommunityMessage(version, Community, pdu), id, data =>
             {
                 var items = Ber.Read(Ber.Read(data, Ber.Sequence)[0].Data, 0x02, 0x04, 0);
                 return Ber.ReadPdu(items[2]);
