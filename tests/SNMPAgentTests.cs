@@ -19,7 +19,7 @@ namespace BelveNex.Plugins.SNMP.Tests
 
         [Theory]
         [InlineData("1.3.6.1.2.1.1.5.0", "sysName.0")]
-        [InlineData(".1.3.6.1.4.1.8072.3", "enterprises.8072.3")]
+        [InlineData(".1.3.6.1.4.1.8072.3", "1.3.6.1.4.1.8072.3")]
         [InlineData("2.5.4", "2.5.4")]
         public void NumericOidsTakeTheLongestKnownPrefix(string oid, string name)
         {

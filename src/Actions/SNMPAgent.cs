@@ -56,10 +56,10 @@ namespace BelveNex.Plugins.SNMP.Actions
         }
 
         /// <summary>
-        /// A numeric OID (a leading '.' allowed) becomes the name of its longest known prefix plus
-        /// the remaining arcs, or stays unchanged with no known prefix. A name, optionally with
-        /// "MODULE::" before it and ".arcs" after it, becomes its numeric form; an unknown name
-        /// throws.
+        /// A numeric OID written with a leading '.' comes back in dotted form without the dot. One
+        /// without it becomes the name of its longest known prefix plus the remaining arcs, or
+        /// stays unchanged with no known prefix. A name, optionally with "MODULE::" before it and
+        /// ".arcs" after it, becomes its numeric form; an unknown name throws.
         /// </summary>
         public string GetStringDescription(string text)
         {
@@ -67,6 +67,10 @@ namespace BelveNex.Plugins.SNMP.Actions
             var numeric = trimmed.TrimStart('.');
             if (numeric.Length > 0 && char.IsDigit(numeric[0]))
             {
+                if (numeric.Length < trimmed.Length)
+                {
+                    return numeric;
+                }
                 var arcs = numeric.Split('.');
                 for (int length = arcs.Length; length > 0; length--)
                 {
