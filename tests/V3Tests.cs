@@ -15,7 +15,8 @@ namespace BelveNex.Plugins.SNMP.Tests
         [Theory]
         [InlineData(AuthenticationProtocol.MD5, "md5des", "md5despass", PrivacyAlgorithm.DES, "md5desprivacy")]
         [InlineData(AuthenticationProtocol.SHA1, "shaaes", "shaaespass", PrivacyAlgorithm.AESCFB128, "shaaesprivacy")]
-        public void GetWithAuthenticationAndPrivacy(AuthenticationProtocol protocol, string user, string password, PrivacyAlgorithm privacy, string privacyPassword)
+        [InlineData(AuthenticationProtocol.None, "noauth", null, PrivacyAlgorithm.None, null)]
+        public void Get(AuthenticationProtocol protocol, string user, string password, PrivacyAlgorithm privacy, string privacyPassword)
         {
             var binder = Steps.V3(Steps.Binder<GetBinder>("sysName.0"), protocol, user, password, privacy, privacyPassword);
             var row = Steps.Run(new GetRuntime(), binder).Datasets["result"].Rows.Single();
@@ -23,10 +24,12 @@ namespace BelveNex.Plugins.SNMP.Tests
             Assert.Equal("OctetString", row[5]);
         }
 
-        [Fact]
-        public void WalkWithSHAAndAES192()
+        [Theory]
+        [InlineData(AuthenticationProtocol.SHA1, "shaaes192", "shaaespass", PrivacyAlgorithm.AES192, "shaaesprivacy")]
+        [InlineData(AuthenticationProtocol.None, "noauth", null, PrivacyAlgorithm.None, null)]
+        public void Walk(AuthenticationProtocol protocol, string user, string password, PrivacyAlgorithm privacy, string privacyPassword)
         {
-            var binder = Steps.V3(Steps.Binder<WalkBinder>("system"), AuthenticationProtocol.SHA1, "shaaes192", "shaaespass", PrivacyAlgorithm.AES192, "shaaesprivacy");
+            var binder = Steps.V3(Steps.Binder<WalkBinder>("system"), protocol, user, password, privacy, privacyPassword);
             var rows = Steps.Run(new WalkRuntime(), binder).Datasets["result"].Rows;
             Assert.True(rows.Count >= 7);
             Assert.Equal("1.3.6.1.2.1.1.1.0", rows[0][2]);

@@ -32,7 +32,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             GetBulkBinder binder = args.Binder as GetBulkBinder;
 
             string license = "YOUR_IPWORKS_RUNTIME_LICENSE";
-            Snmpmgr snmpmgr1 = new Snmpmgr(license);
+            using Snmpmgr snmpmgr1 = new Snmpmgr(license);
             snmpmgr1.OnResponse += new Snmpmgr.OnResponseHandler(snmpmgr1_OnResponse);
             snmpmgr1.OnBadPacket += new Snmpmgr.OnBadPacketHandler(snmpmgr1_OnBadPacket);
 
@@ -117,7 +117,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             if (binder.VersionType == VersionType.SNMPV3)
             {
                 snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
-                // Discovery, credentials and privacy settings are applied only when an
+                snmpmgr1.User = binder.AuthUserName;
+                // Discovery, passwords and privacy settings are applied only when an
                 // authentication protocol is chosen. Privacy is nested inside, so it is never set
                 // without authentication.
                 if (binder.AuthenticationProtocol != AuthenticationProtocol.None)
@@ -132,7 +133,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         snmpmgr1.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
-                    snmpmgr1.User = binder.AuthUserName;
                     snmpmgr1.AuthenticationPassword = binder.AuthPassword;
                     if (binder.PrivacyAlgorithmType != PrivacyAlgorithm.None)
                     {
@@ -155,8 +155,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         iStatusTimeOut = iStatusTimeOut * 60;
                     if (binder.DiscoveryMeasure == Measure.Hours)
                         iStatusTimeOut = iStatusTimeOut * 60 * 60;
-                    // This replaces the request timeout set earlier and is not restored. On this
-                    // path the bulk request therefore also waits for the discovery timeout.
+                    // This replaces the request timeout set earlier until discovery is done; the
+                    // request timeout is then set again for the bulk request.
                     snmpmgr1.Timeout = iStatusTimeOut;
                     try
                     {
@@ -173,6 +173,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         snmpError = () => { throw new ActivityException(SNMPError.SnmpGeneralError, R.SNMPErrorGen, discoverError); };
                         Muffle(snmpError);
                     } 
+                    snmpmgr1.Timeout = iDiscoverTimeout;
                 }
             }
             // The object list is emptied before adding, so only the names entered in this step are
@@ -276,8 +277,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 // entered.
                 CreateDataset(dataset, myds);
             }
-            // Disposal happens only when the step reaches this point. An exception thrown earlier
-            // skips it.
+            // The using declaration also disposes it when an exception ends the step earlier.
             snmpmgr1.Dispose();
             Progress = 90;
         }

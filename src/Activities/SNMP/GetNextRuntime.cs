@@ -51,7 +51,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             //// SNMP Function Implementation Vars
             string radarDefinitionString = "RUNTIME_LICENSE_PLACEHOLDER";
 
-            var snmpmgr1 = new Snmpmgr(radarDefinitionString);
+            using var snmpmgr1 = new Snmpmgr(radarDefinitionString);
 
             snmpmgr1.OnResponse += snmpmgr1_OnResponse;
             snmpmgr1.OnBadPacket += snmpmgr1_OnBadPacket;
@@ -145,8 +145,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     R.SocketError);
             }
 
-            // This is the request timeout in seconds. For V3 with authentication it is replaced by
-            // the discovery timeout.
+            // This is the request timeout in seconds. For V3 with authentication discovery runs
+            // under the discovery timeout, and this one is set again before the get-next.
             snmpmgr1.Timeout = timeout;
 
             Progress = 45;
@@ -166,6 +166,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             if (binder.VersionType == VersionType.SNMPV3)
             {
                 snmpmgr1.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
+                snmpmgr1.User = binder.AuthUserName;
                 // Authentication must be set before privacy, since the privacy settings are only
                 // applied inside this branch.
                 if (binder.AuthenticationProtocol != AuthenticationProtocol.None)
@@ -179,7 +180,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         snmpmgr1.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
 
-                    snmpmgr1.User = binder.AuthUserName;
                     snmpmgr1.AuthenticationPassword = binder.AuthPassword;
 
                     // Incase for privacy algorithm selected 
@@ -215,16 +215,15 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         discoveryTimeout = discoveryTimeout * 60 * 60;
                     }
 
-                    // Discovery reuses the same Timeout property, so this overwrites the request
-                    // timeout set earlier. A V3 request with authentication therefore runs its
-                    // get-next under the discovery timeout.
+                    // Discovery reuses the same Timeout property, so the request timeout is set
+                    // again after it.
                     snmpmgr1.Timeout = discoveryTimeout;
                     var discoverError = R.SNMPDiscoverError;
                     try
                     {
                         // The V3 engine discovery runs only when an authentication protocol is
-                        // chosen. With V3 and no authentication, no user is set and no discovery
-                        // takes place.
+                        // chosen. With V3 and no authentication, the user is set above and no
+                        // discovery takes place here.
                         snmpmgr1.Discover();
                     }
                     catch (AmAbortException)
@@ -243,6 +242,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         Muffle(() => { throw new ActivityException(SNMPError.SummationError, R.SNMPErrorGen, discoverError); });
                     }
+                    snmpmgr1.Timeout = timeout;
                 }
             }
 
@@ -354,7 +354,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 CreateDataset(dataset, newDS);
             }
 
-            // Dispose is reached only on the normal path; an exception thrown above skips it.
+            // The using declaration also disposes it when an exception ends the step earlier.
             snmpmgr1.Dispose();
 
             ////     SNMPGETNEXT Function Implementation Details End

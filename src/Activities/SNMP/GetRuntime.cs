@@ -33,7 +33,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             var community = binder.Community;
 
             var license = "YOUR_IPWORKS_SNMP_RUNTIME_LICENSE";
-            var manager = new Snmpmgr(license);
+            using var manager = new Snmpmgr(license);
 
             manager.OnResponse += snmpmgr1_OnResponse;
             manager.OnBadPacket += snmpmgr1_OnBadPacket;
@@ -105,8 +105,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 throw new ActivityException(SNMPError.SocketError, R.SocketError);
             }
 
-            // This is the request timeout; for v3 with authentication it is replaced below by the
-            // discovery timeout, which then also covers the Get.
+            // This is the request timeout; for v3 with authentication discovery runs under its own
+            // timeout, and this one is set again before the Get.
             manager.Timeout = rTimeOutAfter;
 
             if (binder.VersionType == VersionType.SNMPV1)
@@ -124,6 +124,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             if (binder.VersionType == VersionType.SNMPV3)
             {
                 manager.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
+                manager.User = binder.AuthUserName;
 
                 // Discovery runs only when an authentication protocol is chosen, so v3 without
                 // authentication sends the Get with no discovery step.
@@ -140,7 +141,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         manager.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
 
-                    manager.User = binder.AuthUserName;
                     manager.AuthenticationPassword = binder.AuthPassword;
                     if (binder.PrivacyAlgorithmType != PrivacyAlgorithm.None)
                     {
@@ -192,6 +192,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                             throw new ActivityException(SNMPError.NoSuchName, R.SNMPErrorGen, discoverError);
                         });
                     }
+                    manager.Timeout = rTimeOutAfter;
                 }
             }
 

@@ -21,7 +21,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
         {
             var binder = (SendTrapBinder)args.Binder;
             var license = "YOUR_IPWORKS_RUNTIME_LICENSE";
-            var mgr = new Snmpmgr(license);
+            using var mgr = new Snmpmgr(license);
             string varName = binder.RVarName;
             string remoteHost = binder.RIPAddress;
             string community = binder.Community;
@@ -35,11 +35,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 array.Add(binder2.Syntax);
             }
             Log(R.ActivityRunningSendTrap, new object[] { binder.GenericType.ToString(), remoteHost, varName });
-            int timeStamp = 0;
+            long timeStamp = 0;
             int remortPort = binder.RRemortPort;
             // TimeTicks count hundredths of a second, so the custom value is scaled to that unit.
-            // For example, 5 minutes becomes 5 * 60 * 100 = 30000. The product is an int, so hours
-            // fit only up to 5965 (5965 * 360000 = 2147400000).
+            // For example, 5 minutes becomes 5 * 60 * 100 = 30000. The product is a long, so it
+            // does not overflow past 248 days as an int would.
             if (binder.CutomTimeStamp)
             {
                 timeStamp = binder.RTimeStamp;
@@ -76,7 +76,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 throw new ActivityException(SNMPError.SocketError, R.SocketError);
             }
-            var agent = new Snmpagent(license);
+            using var agent = new Snmpagent(license);
             // v1 and v2c use the community string. v3 takes its credentials from the auth fields
             // instead.
             if (binder.VersionType == VersionType.SNMPV1)
@@ -414,7 +414,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
         public TimeSpan GetUptime()
         {
             // The "@" key selects the single instance of the class on the local machine.
-            var o = new ManagementObject(@"\\.\root\cimv2:Win32_OperatingSystem=@");
+            using var o = new ManagementObject(@"\\.\root\cimv2:Win32_OperatingSystem=@");
             var upTime = ManagementDateTimeConverter.ToDateTime(o["LastBootUpTime"].ToString());
 
             TimeSpan uptime = DateTime.Now.ToUniversalTime() - upTime.ToUniversalTime();

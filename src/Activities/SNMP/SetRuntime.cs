@@ -33,7 +33,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
             var binder = (SetBinder)args.Binder;
             string LIC = "YOUR_IPWORKS_SNMP_RUNTIME_LICENSE";
-            var snmpmgr = new Snmpmgr(LIC);
+            using var snmpmgr = new Snmpmgr(LIC);
 
             snmpmgr.OnResponse += snmpmgr1_OnResponse;
             snmpmgr.OnBadPacket += snmpmgr1_OnBadPacket;
@@ -127,9 +127,10 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             if (binder.VersionType == VersionType.SNMPV3)
             {
                 snmpmgr.SNMPVersion = SnmpmgrSNMPVersions.snmpverV3;
+                snmpmgr.User = binder.AuthUserName;
 
-                // With version 3 and no authentication, no user is set and Discover is never
-                // called. The request then goes out with the step timeout.
+                // With version 3 and no authentication, Discover is never called. The request
+                // goes out with the step timeout either way.
                 if (binder.AuthenticationProtocol != AuthenticationProtocol.None)
                 {
                     if (binder.AuthenticationProtocol == AuthenticationProtocol.MD5)
@@ -140,7 +141,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         snmpmgr.AuthenticationProtocol = SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
-                    snmpmgr.User = binder.AuthUserName;
                     snmpmgr.AuthenticationPassword = binder.AuthPassword;
 
 
@@ -172,8 +172,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         discoveryMeasure = (discoveryMeasure * 60 * 60);
                     }
 
-                    // From here on the manager's timeout is the discovery timeout, not the step
-                    // timeout, and the set request sent later also runs with this value.
+                    // Discovery runs with the discovery timeout; the step timeout is set again
+                    // after it for the set request.
                     snmpmgr.Timeout = discoveryMeasure;
 
                     var discoverError = R.SNMPDiscoverError;
@@ -195,6 +195,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                             throw new ActivityException(S.SNMPOverallError, R.SNMPErrorGen, discoverError);
                         });
                     }
+                    snmpmgr.Timeout = timeoutAfter;
 
 
                 }
@@ -327,7 +328,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 CreateDataset(dataset, ds);
             }
-            // Disposed only on the success path, after the table has been handed to CreateDataset.
+            // Disposed after the table has been handed to CreateDataset; the using declaration
+            // also disposes it when an exception ends the step earlier.
             snmpmgr.Dispose();
             Progress = 90;
 

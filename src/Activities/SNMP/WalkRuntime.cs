@@ -25,7 +25,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             //get the owning binder
             var binder = (BelveNex.Plugins.SNMP.Binders.SNMP.WalkBinder)args.Binder;
             String license = "YOUR_IPWORKS_LICENSE_KEY";
-            nsoftware.IPWorksSSNMP.Snmpmgr snmpmgr1 = new nsoftware.IPWorksSSNMP.Snmpmgr(license);
+            using nsoftware.IPWorksSSNMP.Snmpmgr snmpmgr1 = new nsoftware.IPWorksSSNMP.Snmpmgr(license);
             snmpmgr1.OnResponse += new nsoftware.IPWorksSSNMP.Snmpmgr.OnResponseHandler(snmpmgr1_OnResponse);
             snmpmgr1.OnBadPacket += new nsoftware.IPWorksSSNMP.Snmpmgr.OnBadPacketHandler(snmpmgr1_OnBadPacket);
             String mgrDataset = binder.RDataset;
@@ -108,6 +108,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             if (binder.VersionType == BelveNex.Plugins.SNMP.Actions.VersionType.SNMPV3)
             {
                 snmpmgr1.SNMPVersion = nsoftware.IPWorksSSNMP.SnmpmgrSNMPVersions.snmpverV3;
+                snmpmgr1.User = binder.AuthUserName;
                 // With user-based security and an authentication protocol set, the engine must be
                 // discovered before the walk. With protocol none, discovery is skipped.
                 if (binder.AuthenticationProtocol != BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.None)
@@ -124,7 +125,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         snmpmgr1.AuthenticationProtocol = nsoftware.IPWorksSSNMP.SnmpmgrAuthenticationProtocols.authpHMACSHA96;
                     }
-                    snmpmgr1.User = binder.AuthUserName;
                     snmpmgr1.AuthenticationPassword = binder.AuthPassword;
                     // The encryption password is only assigned when a privacy algorithm is chosen,
                     // which keeps encryption off otherwise.
@@ -155,8 +155,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         discoveryTimeoutResolved = discoveryTimeoutResolved * 60 * 60;
                     }
 
-                    // This replaces the walk timeout set earlier, so on this path the walk also
-                    // runs with the discovery timeout.
+                    // This replaces the walk timeout set earlier for discovery only; the walk
+                    // timeout is set again after it.
                     snmpmgr1.Timeout = discoveryTimeoutResolved;
                     try
                     { snmpmgr1.Discover(); }
@@ -170,6 +170,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         Muffle(didYouDisdiscover);
                     }
+                    snmpmgr1.Timeout = timeoutResolved;
                 }
             }
             try
