@@ -50,11 +50,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // Timeout values are brought to a single unit before use. For example, 2 with Minutes
             // gives 120 and 2 with Hours gives 7200. Any other measure leaves the entered value
             // unchanged.
-            int iDiscoverTimeout = binder.RTimeOutAfter;
+            int iTimeOutAfter = binder.RTimeOutAfter;
             if (binder.TimeOutMeasure == Measure.Minutes)
-                iDiscoverTimeout = iDiscoverTimeout * 60;
+                iTimeOutAfter = iTimeOutAfter * 60;
             if (binder.TimeOutMeasure == Measure.Hours)
-                iDiscoverTimeout = iDiscoverTimeout * 60 * 60;
+                iTimeOutAfter = iTimeOutAfter * 60 * 60;
 
             int iBroadCastDelay = binder.RBroadCastDelay;
             if (binder.BroadcastMeasure == Measure.Minutes)
@@ -63,12 +63,12 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 iBroadCastDelay = iBroadCastDelay * 60 * 60;
 
             int RemotePort = binder.RRemortPort;
-            int iminRepeaters = binder.RFristVarBinding;
+            int iNonRepeaters = binder.RFristVarBinding;
             int imaxRepeaters = binder.RMaxVarBinding;
 
             // The comparison runs after both values are converted. For example, a 2 minute delay
             // (120) with a 90 second timeout is rejected.
-            if (iBroadCastDelay > iDiscoverTimeout)
+            if (iBroadCastDelay > iTimeOutAfter)
             {
                 throw new ActivityException(SNMPError.ConnectionError, R.NotGraterValue);
             }
@@ -102,7 +102,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 throw new ActivityException(SNMPError.SocketError, R.SocketError);                               
             }
-            snmpmgr1.Timeout = iDiscoverTimeout;
+            snmpmgr1.Timeout = iTimeOutAfter;
             // Version 1 is rejected outright; get-bulk is only sent over v2c or v3.
             if (binder.VersionType == VersionType.SNMPV1)
             {
@@ -123,7 +123,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 // without authentication.
                 if (binder.AuthenticationProtocol != AuthenticationProtocol.None)
                 {
-                    Action snmpError = null;
                     string discoverError = R.SNMPDiscoverError;
                     if (binder.AuthenticationProtocol == AuthenticationProtocol.MD5)
                     {
@@ -150,14 +149,14 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         }
                         snmpmgr1.EncryptionPassword = binder.PrivacyPassword;
                     }
-                    int iStatusTimeOut = binder.RDiscoveryTimeout;
+                    int iDiscoverTimeout = binder.RDiscoveryTimeout;
                     if (binder.DiscoveryMeasure == Measure.Minutes)
-                        iStatusTimeOut = iStatusTimeOut * 60;
+                        iDiscoverTimeout = iDiscoverTimeout * 60;
                     if (binder.DiscoveryMeasure == Measure.Hours)
-                        iStatusTimeOut = iStatusTimeOut * 60 * 60;
+                        iDiscoverTimeout = iDiscoverTimeout * 60 * 60;
                     // This replaces the request timeout set earlier until discovery is done; the
                     // request timeout is then set again for the bulk request.
-                    snmpmgr1.Timeout = iStatusTimeOut;
+                    snmpmgr1.Timeout = iDiscoverTimeout;
                     try
                     {
                         snmpmgr1.Discover();
@@ -170,10 +169,9 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     }
                     catch (Exception x)
                     {
-                        snmpError = () => { throw new ActivityException(SNMPError.SnmpGeneralError, R.SNMPErrorGen, discoverError); };
-                        Muffle(snmpError);
+                        Muffle(() => { throw new ActivityException(SNMPError.SnmpGeneralError, R.SNMPErrorGen, discoverError); });
                     } 
-                    snmpmgr1.Timeout = iDiscoverTimeout;
+                    snmpmgr1.Timeout = iTimeOutAfter;
                 }
             }
             // The object list is emptied before adding, so only the names entered in this step are
@@ -210,7 +208,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 // The first argument is the non-repeaters count and the second is max-repetitions.
                 // Both are passed as entered, without range checks.
-                snmpmgr1.SendGetBulkRequest(iminRepeaters, imaxRepeaters);
+                snmpmgr1.SendGetBulkRequest(iNonRepeaters, imaxRepeaters);
             }
             catch (AmAbortException)
             {           
@@ -218,8 +216,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }
             catch (Exception)
             {
-                Action snmpError = () => { throw new ActivityException(SNMPError.ConnectionError, ErrorStatus); };
-                Muffle(snmpError);
+                Muffle(() => { throw new ActivityException(SNMPError.ConnectionError, ErrorStatus); });
             }
             // Pump messages.
             PumpMessages();
