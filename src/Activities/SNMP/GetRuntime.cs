@@ -240,11 +240,10 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             }
             catch (Exception ex)
             {
-                Action action2 = () =>
+                Muffle(() =>
                 {
                     throw new ActivityException(SNMPError.FailedtoStartSNMP, ErrorStatus);
-                };
-                Muffle(action2);
+                });
             }
             // The response and bad-packet handlers can set ErrorStatus while messages are pumped
             // here.
@@ -304,7 +303,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
         private void snmpmgr1_OnResponse(object sender, SnmpmgrResponseEventArgs e)
         {
-            Action action1 = null;
             // The device's numeric error status is mapped to a message; 0 means success and leaves
             // ErrorStatus unchanged.
             switch (e.ErrorStatus)
@@ -370,11 +368,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // is raised through Muffle.
             if (e.ErrorStatus != 0)
             {
-
-                if (action1 == null)
-                    action1 = () => { throw new ActivityException(SNMPError.NoSuchName, ErrorStatus); };
-
-                Muffle(action1);
+                Muffle(() => { throw new ActivityException(SNMPError.NoSuchName, ErrorStatus); });
             }
         }
         private void snmpmgr1_OnBadPacket(object sender, SnmpmgrBadPacketEventArgs e)

@@ -114,9 +114,6 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 if (binder.AuthenticationProtocol != BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.None)
                 {
                     string discoverError = BelveNex.Resources.Plugins.SNMP.R.SNMPDiscoverError;
-                    Action noSuchName = () => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.NoSuchName, BelveNex.Resources.Plugins.SNMP.R.ConnectionError); };
-
-                    Action didYouDisdiscover = () => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.TimedOut, BelveNex.Resources.Plugins.SNMP.R.SNMPErrorGen, discoverError); };
                     if (binder.AuthenticationProtocol == BelveNex.Plugins.SNMP.Actions.AuthenticationProtocol.MD5)
                     {
                         snmpmgr1.AuthenticationProtocol = nsoftware.IPWorksSSNMP.SnmpmgrAuthenticationProtocols.authpHMACMD596;
@@ -164,11 +161,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         // An abort during discovery is reported as a connection error. Any other
                         // failure is reported as a discovery timeout.
-                        Muffle(noSuchName);
+                        Muffle(() => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.NoSuchName, BelveNex.Resources.Plugins.SNMP.R.ConnectionError); });
                     }
                     catch (Exception exgencatch)
                     {
-                        Muffle(didYouDisdiscover);
+                        Muffle(() => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.TimedOut, BelveNex.Resources.Plugins.SNMP.R.SNMPErrorGen, discoverError); });
                     }
                     snmpmgr1.Timeout = timeoutResolved;
                 }
@@ -262,8 +259,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
 
                 // ErrorStatus holds the last error text set by OnResponse, or the no-response
                 // default if no response arrived.
-                Action didYouSNMPDisaply = () => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.NoSuchName, ErrorStatus); };
-                Muffle(didYouSNMPDisaply);
+                Muffle(() => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.NoSuchName, ErrorStatus); });
             }
 
 
@@ -396,8 +392,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // if there was none.
             if (e.ErrorStatus != 0)
             {
-                Action didYouSNMPDisaply = () => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.TimedOut, ErrorStatus); };
-                Muffle(didYouSNMPDisaply);
+                Muffle(() => { throw new ActivityException(BelveNex.Plugins.SNMP.Actions.SNMPError.TimedOut, ErrorStatus); });
             }
         }
 
