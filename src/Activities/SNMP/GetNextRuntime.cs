@@ -44,9 +44,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
         /// <param name="args"></param>
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var eventArgs = (RuntimeEventArgs)args;
-
-            var binder = (GetNextBinder)eventArgs.Binder;
+            var binder = (GetNextBinder)args.Binder;
 
             //// SNMP Function Implementation Vars
             string radarDefinitionString = "RUNTIME_LICENSE_PLACEHOLDER";

@@ -34,7 +34,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 values.Add(Evaluate(binder2.VariableValues));
                 array.Add(binder2.Syntax);
             }
-            Log(R.ActivityRunningSendTrap, new object[] { binder.GenericType.ToString(), remoteHost, varName });
+            Log(R.ActivityRunningSendTrap, binder.GenericType.ToString(), remoteHost, varName);
             long timeStamp = 0;
             int remortPort = binder.RRemortPort;
             // TimeTicks count hundredths of a second, so the custom value is scaled to that unit.

@@ -317,7 +317,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 CreateDataset(mgrDataset, ds);
             }
 
-            ((System.ComponentModel.Component)snmpmgr1).Dispose();
+            snmpmgr1.Dispose();
 
             Progress = 90;
         }
