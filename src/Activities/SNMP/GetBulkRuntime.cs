@@ -192,8 +192,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     if (result != true)
                     {
                         SNMPAgent sNMPAgent = new SNMPAgent();
-                        String retval = sNMPAgent.GetStringDescription(Objects[i]);
-                        oid = retval;
+                        oid = sNMPAgent.GetStringDescription(Objects[i]);
                     }
                 }
                 catch (Exception x)

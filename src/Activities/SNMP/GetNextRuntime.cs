@@ -255,8 +255,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 if (result == false)
                 {
                     var agent = new SNMPAgent();
-                    string strVale = agent.GetStringDescription(value);
-                    value = strVale;
+                    value = agent.GetStringDescription(value);
                 }
             }
             catch (Exception ex)

@@ -207,8 +207,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 if (!result)
                 {
                     SNMPAgent s = new SNMPAgent();
-                    var str = s.GetStringDescription(varName);
-                    varName = str;
+                    varName = s.GetStringDescription(varName);
                 }
             }
             catch (Exception e)

@@ -167,8 +167,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 if (!result)
                 {
                     var sNMPAgent = new SNMPAgent();
-                    var str12 = sNMPAgent.GetStringDescription(varName);
-                    varName = str12;
+                    varName = sNMPAgent.GetStringDescription(varName);
                 }
             }
             catch(Exception ex)

@@ -216,8 +216,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 if (isnumber == false)
                 {
                     var agent = new SNMPAgent();
-                    var oid = agent.GetStringDescription(oidvalues);
-                    oidvalues = oid;
+                    oidvalues = agent.GetStringDescription(oidvalues);
                 }
             }
             catch (Exception ex)

@@ -181,8 +181,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 if (!isNum)
                 {
                     BelveNex.Plugins.SNMP.Actions.SNMPAgent agent1 = new BelveNex.Plugins.SNMP.Actions.SNMPAgent();
-                    string ss = agent1.GetStringDescription(mgrOID);
-                    mgrOID = ss;
+                    mgrOID = agent1.GetStringDescription(mgrOID);
                 }
             }
             catch (Exception oidex)
