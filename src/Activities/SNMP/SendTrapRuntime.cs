@@ -27,12 +27,12 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             string community = binder.Community;
             List<string> oids = new List<string>();
             List<string> values = new List<string>();
-            List<VariableSyntax> array = new List<VariableSyntax>();
-            foreach (ParametersBinder binder2 in binder.ParamBinder)
+            List<VariableSyntax> syntaxes = new List<VariableSyntax>();
+            foreach (ParametersBinder parameter in binder.ParamBinder)
             {
-                oids.Add(Evaluate(binder2.VariableNames));
-                values.Add(Evaluate(binder2.VariableValues));
-                array.Add(binder2.Syntax);
+                oids.Add(Evaluate(parameter.VariableNames));
+                values.Add(Evaluate(parameter.VariableValues));
+                syntaxes.Add(parameter.Syntax);
             }
             Log(R.ActivityRunningSendTrap, binder.GenericType.ToString(), remoteHost, varName);
             long timeStamp = 0;
@@ -92,8 +92,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             var userName = string.Empty;
             var passwordVal = string.Empty;
             var privacyPasswordVal = string.Empty;
-            int num4 = 0;
-            int num5 = 0;
+            int authProtocol = 0;
+            int privProtocol = 0;
             if (binder.VersionType == VersionType.SNMPV3)
             {
                 
@@ -109,27 +109,27 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         privacyPasswordVal = binder.PrivacyPassword;
                     }
                 }
-                // num4 and num5 are the protocol codes passed to SendSecureTrap. They stay 0 when
-                // the enum matches none of the listed values.
+                // authProtocol and privProtocol are the protocol codes passed to SendSecureTrap. They
+                // stay 0 when the enum matches none of the listed values.
                 if (binder.AuthenticationProtocol == AuthenticationProtocol.MD5)
                 {
-                    num4 = 1;
+                    authProtocol = 1;
                 }
                 if (binder.AuthenticationProtocol == AuthenticationProtocol.SHA1)
                 {
-                    num4 = 2;
+                    authProtocol = 2;
                 }
                 if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.None)
                 {
-                    num5 = 1;
+                    privProtocol = 1;
                 }
                 if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.AESCFB128)
                 {
-                    num5 = 2;
+                    privProtocol = 2;
                 }
                 if (binder.PrivacyAlgorithmType == PrivacyAlgorithm.DES)
                 {
-                    num5 = 3;
+                    privProtocol = 3;
                 }
             }
             // Without a custom stamp, machine uptime in seconds is scaled to hundredths. Any
@@ -161,9 +161,9 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 // is. Anything else is treated as a name and replaced by the description SNMPAgent
                 // returns for it. An empty varName makes Substring throw, and that lands in the
                 // catch below.
-                var tempOID = varName.Substring(0, 1);
+                var firstChar = varName.Substring(0, 1);
                 double tempDouble;
-                var result = double.TryParse(tempOID, out tempDouble);
+                var result = double.TryParse(firstChar, out tempDouble);
                 if (!result)
                 {
                     var sNMPAgent = new SNMPAgent();
@@ -289,11 +289,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 Muffle(() => { throw new ActivityException(SNMPError.SendTrapApp, R.NoSuchname); });
             }
             // User bindings are added after the trap header varbinds so that the header stays
-            // first. The oids, values and array lists were filled together, so index i lines up
+            // first. The oids, values and syntaxes lists were filled together, so index i lines up
             // across all three.
             for (int i = 0; i < values.Count; i++)
             {
-                switch (array[i])
+                switch (syntaxes[i])
                 {
                    
                     case VariableSyntax.Integer32:
@@ -375,12 +375,12 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     {
                         agent.Objects.Add(new SNMPObject("1.3.6.1.6.3.1.1.4.3.0", System.Text.Encoding.UTF8.GetBytes(varName), SNMPObjectTypes.otObjectID));
                     }
-                    // A secure trap is sent only when a user name was given and num5 was set. num5
-                    // is nonzero only when PrivacyAlgorithmType is None, AESCFB128 or DES. Every
-                    // other v3 case falls back to a plain SendTrap.
-                    if (!string.IsNullOrEmpty(userName) && num5 != 0)
+                    // A secure trap is sent only when a user name was given and privProtocol was
+                    // set. privProtocol is nonzero only when PrivacyAlgorithmType is None,
+                    // AESCFB128 or DES. Every other v3 case falls back to a plain SendTrap.
+                    if (!string.IsNullOrEmpty(userName) && privProtocol != 0)
                     {
-                        agent.SendSecureTrap(remoteHost, sendType, userName, num4, passwordVal, num5, privacyPasswordVal);
+                        agent.SendSecureTrap(remoteHost, sendType, userName, authProtocol, passwordVal, privProtocol, privacyPasswordVal);
                     }
                     else
                     {
