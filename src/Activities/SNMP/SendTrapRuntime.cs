@@ -109,8 +109,8 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                         privacyPasswordVal = binder.PrivacyPassword;
                     }
                 }
-                // authProtocol and privProtocol are the protocol codes passed to SendSecureTrap. They
-                // stay 0 when the enum matches none of the listed values.
+                // authProtocol and privProtocol are the protocol codes passed to SendSecureTrap.
+                // They stay 0 when the enum matches none of the listed values.
                 if (binder.AuthenticationProtocol == AuthenticationProtocol.MD5)
                 {
                     authProtocol = 1;
