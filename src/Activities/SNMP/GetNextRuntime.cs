@@ -55,11 +55,11 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             snmpmgr1.OnBadPacket += snmpmgr1_OnBadPacket;
 
             string dataset = binder.RDataset;
-            string value = binder.RVarName;
+            string varName = binder.RVarName;
             string ipaddress = binder.RIPAddress;
             string communityc = binder.Community;
 
-            Log(R.ActivityRunningGetNext, ipaddress, value);
+            Log(R.ActivityRunningGetNext, ipaddress, varName);
             Log(R.WaitingResponse);
 
             int timeout = binder.RTimeOutAfter;
@@ -249,13 +249,13 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 // Only the first character is tested: if it parses as a digit the name is taken as
                 // a numeric OID; otherwise it is looked up as a textual name. An empty name makes
                 // Substring throw, which lands in the catch below.
-                string firstChar = value.Substring(0, 1);
+                string firstChar = varName.Substring(0, 1);
                 double r;
                 bool result = Double.TryParse(firstChar, out r);
                 if (result == false)
                 {
                     var agent = new SNMPAgent();
-                    value = agent.GetStringDescription(value);
+                    varName = agent.GetStringDescription(varName);
                 }
             }
             catch (Exception ex)
@@ -269,7 +269,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             // The object list is cleared so that exactly one varbind is sent, and the answer is
             // read back from index 0.
             snmpmgr1.Objects.Clear();
-            snmpmgr1.Objects.Add(new SNMPObject(value));
+            snmpmgr1.Objects.Add(new SNMPObject(varName));
             Progress = 60;
 
             try

@@ -201,9 +201,9 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                 // A name that does not start with a digit is taken as a symbolic name and turned
                 // into its dotted form first. An empty name makes Substring throw, which is
                 // reported as no such name.
-                var x = varName.Substring(0, 1);
+                var firstChar = varName.Substring(0, 1);
                 double number;
-                bool result = double.TryParse(x, out number);
+                bool result = double.TryParse(firstChar, out number);
                 if (!result)
                 {
                     SNMPAgent s = new SNMPAgent();
@@ -258,7 +258,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             tv = manager.Objects[0].TypeString;
             oid = manager.Objects[0].Oid;
             ei = manager.ErrorIndex.ToString();
-            SNMPAgent getFunctionValueOne = new SNMPAgent();
+            SNMPAgent agent = new SNMPAgent();
             // Octet strings also get a hex form with no separators; bytes 0x0A and 0xFF become
             // "0AFF".
             if (tv.Equals("octetstring", StringComparison.InvariantCultureIgnoreCase))
@@ -273,20 +273,20 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
 
                 if (binder.TimetickValues)
-                    value = getFunctionValueOne.GetTime(value);
+                    value = agent.GetTime(value);
             }
 
             if (tv.Equals("ObjectId"))
             {
                 if (binder.StringNotationOID)
-                    value = getFunctionValueOne.GetStringDescription(value);
+                    value = agent.GetStringDescription(value);
             }
 
             // When string notation is on, the OID of the result is turned into text too, whatever
             // its type.
             if (binder.StringNotationOID)
             {
-                    oid = getFunctionValueOne.GetStringDescription(oid);
+                    oid = agent.GetStringDescription(oid);
                     
             }
             // A row is stored only when a table name was given, and dataset is non-null only in

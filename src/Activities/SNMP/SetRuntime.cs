@@ -161,20 +161,20 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     }
 
                     // Converted to seconds the same way as the step timeout.
-                    var discoveryMeasure = binder.RDiscoveryTimeout;
+                    var discoveryTimeout = binder.RDiscoveryTimeout;
 
                     if (binder.DiscoveryMeasure == Measure.Minutes)
                     {
-                        discoveryMeasure = (discoveryMeasure * 60);
+                        discoveryTimeout = (discoveryTimeout * 60);
                     }
                     if (binder.DiscoveryMeasure == Measure.Hours)
                     {
-                        discoveryMeasure = (discoveryMeasure * 60 * 60);
+                        discoveryTimeout = (discoveryTimeout * 60 * 60);
                     }
 
                     // Discovery runs with the discovery timeout; the step timeout is set again
                     // after it for the set request.
-                    snmpmgr.Timeout = discoveryMeasure;
+                    snmpmgr.Timeout = discoveryTimeout;
 
                     var discoverError = R.SNMPDiscoverError;
                     try

@@ -211,12 +211,12 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
             {
                 // On a failed walk, partial results are kept. The error index fills the code
                 // column and the hex column stays empty.
-                for (int errorr = 0; errorr < snmpmgr1.Objects.Count; errorr++)
+                for (int i = 0; i < snmpmgr1.Objects.Count; i++)
                 {
-                    string Value = snmpmgr1.Objects[errorr].Value;
-                    string TypeString = snmpmgr1.Objects[errorr].TypeString;
-                    string ObjOID = snmpmgr1.Objects[errorr].Oid;
-                    string row = snmpmgr1.ErrorIndex.ToString();
+                    string Value = snmpmgr1.Objects[i].Value;
+                    string TypeString = snmpmgr1.Objects[i].TypeString;
+                    string ObjOID = snmpmgr1.Objects[i].Oid;
+                    string errorIndex = snmpmgr1.ErrorIndex.ToString();
 
 
                     //also convert timeticks and object id results
@@ -244,7 +244,7 @@ namespace BelveNex.Plugins.SNMP.Runtime.Activities.SNMP
                     }
                     if (ds != null)
                     {
-                        ds.Rows.Add(ds.CreateRow(mgrip, row, ObjOID, Value, string.Empty, TypeString));
+                        ds.Rows.Add(ds.CreateRow(mgrip, errorIndex, ObjOID, Value, string.Empty, TypeString));
                     }
 
 
